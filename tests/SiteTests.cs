@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web;
+using Xunit;
+
+namespace Drasanix.Editor.Tests
+{
+    public sealed class Site : IDisposable
+    {
+        public readonly string Web = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../web"));
+        public readonly HttpClient Client = new HttpClient();
+        readonly Process start;
+
+        public Site()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            start = Process.Start("bash", Path.Combine(Web, "../start.sh") + " " + port);
+            Client.BaseAddress = new Uri("http://127.0.0.1:" + port);
+            for (int i = 0; i < 240; i++)
+            {
+                try
+                {
+                    if (Client.GetAsync("/Default.aspx").Result.IsSuccessStatusCode) return;
+                }
+                catch (AggregateException) { }
+                Thread.Sleep(500);
+            }
+            Dispose();
+            throw new TimeoutException("start.sh did not answer");
+        }
+
+        public void Dispose()
+        {
+            Process.Start("kill", "-TERM " + start.Id).WaitForExit();
+            start.WaitForExit(30000);
+        }
+    }
+
+    public class SiteTests : IClassFixture<Site>
+    {
+        readonly Site site;
+
+        public SiteTests(Site site)
+        {
+            this.site = site;
+        }
+
+        static string Hidden(string page, string name)
+        {
+            return Regex.Match(page, "id=\"" + name + "\" value=\"([^\"]*)\"").Groups[1].Value;
+        }
+
+        [Fact]
+        public async Task PostBackShowsTheNewHtmlInTheReadOnlyEditor()
+        {
+            string page = await site.Client.GetStringAsync("/Default.aspx");
+            const string html = "<h1>Title</h1><p>One <b>two</b></p>";
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> {
+                { "__VIEWSTATE", HttpUtility.HtmlDecode(Hidden(page, "__VIEWSTATE")) },
+                { "__EVENTVALIDATION", HttpUtility.HtmlDecode(Hidden(page, "__EVENTVALIDATION")) },
+                { "Content", html },
+                { "Save", "Save" } });
+            string answer = await (await site.Client.PostAsync("/Default.aspx", form)).Content.ReadAsStringAsync();
+            Assert.Equal(HttpUtility.HtmlEncode(html), Hidden(answer, "Shown\" name=\"Shown"));
+        }
+    }
+}
