@@ -93,4 +93,16 @@ namespace Drasanix.Editor.Tests
                 + "<iframe id=\"iframeed\" src=\"/e/editor.html?id=ed&width=300px&height=0px&ro=1\" frameborder=\"0\" style=\"width:300px;height:120px;overflow:hidden;\"></iframe>", writer.ToString());
         }
     }
+
+    public class UploadFileTests
+    {
+        [Fact]
+        public void IsImageTakesOnlyTheDefaultExtensions()
+        {
+            Assert.True(UploadFile.IsImage("photo.gif"));
+            Assert.True(UploadFile.IsImage("photo.jpeg"));
+            Assert.False(UploadFile.IsImage("photo.txt"));
+            Assert.False(UploadFile.IsImage("gif"));
+        }
+    }
 }

@@ -74,5 +74,28 @@ namespace Drasanix.Editor.Tests
             string answer = await (await site.Client.PostAsync("/Default.aspx", form)).Content.ReadAsStringAsync();
             Assert.Equal(HttpUtility.HtmlEncode(html), Hidden(answer, "Shown\" name=\"Shown"));
         }
+
+        [Fact]
+        public async Task UploadSavesTheImageAndViewFileServesIt()
+        {
+            byte[] gif = Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7");
+            var form = new MultipartFormDataContent();
+            form.Add(new ByteArrayContent(gif), "fileload", "Photo.GIF");
+            string answer = await (await site.Client.PostAsync("/editor/UploadFile.aspx", form)).Content.ReadAsStringAsync();
+            Match url = Regex.Match(answer, @"parent\.filesucceed\('(/Admin/Mail/viewfile\.aspx\?f=/upload/" + DateTime.Now.ToString("yyyyMMdd") + @"/(\d+\.gif))'\)");
+            Assert.True(url.Success, answer);
+            Assert.Equal(gif, File.ReadAllBytes(Path.Combine(site.Web, "upload", DateTime.Now.ToString("yyyyMMdd"), url.Groups[2].Value)));
+            Assert.Equal(gif, await site.Client.GetByteArrayAsync(url.Groups[1].Value));
+            Assert.Equal(HttpStatusCode.NotFound, (await site.Client.GetAsync("/Admin/Mail/viewfile.aspx?f=/web.config")).StatusCode);
+        }
+
+        [Fact]
+        public async Task UploadWithoutAFileAnswersFilerror()
+        {
+            var form = new MultipartFormDataContent();
+            form.Add(new StringContent("x"), "other");
+            string answer = await (await site.Client.PostAsync("/editor/UploadFile.aspx", form)).Content.ReadAsStringAsync();
+            Assert.Contains("parent.filerror();", answer);
+        }
     }
 }
