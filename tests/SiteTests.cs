@@ -5,6 +5,8 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -96,6 +98,56 @@ namespace Drasanix.Editor.Tests
             form.Add(new StringContent("x"), "other");
             string answer = await (await site.Client.PostAsync("/editor/UploadFile.aspx", form)).Content.ReadAsStringAsync();
             Assert.Contains("parent.filerror();", answer);
+        }
+
+        [Fact]
+        public async Task EditorPageWritesTypedTextAndUploadedImageIntoTheField()
+        {
+            string profile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var browser = Process.Start("chromium", "--headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking --remote-debugging-port=0 --user-data-dir=" + profile + " " + site.Client.BaseAddress + "Default.aspx");
+            try
+            {
+                string port = null;
+                for (int i = 0; port == null && i < 100; i++) try { port = File.ReadAllLines(Path.Combine(profile, "DevToolsActivePort"))[0]; } catch (IOException) { await Task.Delay(200); }
+                string pages = await site.Client.GetStringAsync("http://127.0.0.1:" + port + "/json/list");
+                var socket = new ClientWebSocket();
+                await socket.ConnectAsync(new Uri(Regex.Match(pages, "\"webSocketDebuggerUrl\": \"([^\"]+)").Groups[1].Value), CancellationToken.None);
+                const string script = @"(async () => {
+                    const until = async f => { for (let i = 0; i < 200 && !f(); i++) await new Promise(r => setTimeout(r, 100)); return f(); };
+                    const frame = n => (document.getElementById(n) || {}).contentWindow || {};
+                    await until(() => frame('iframeContent').form && frame('iframeShown').area);
+                    const w = frame('iframeContent'), area = w.document.getElementById('area');
+                    area.focus();
+                    w.document.execCommand('insertText', false, 'Typed');
+                    const files = new w.DataTransfer();
+                    files.items.add(new w.File([Uint8Array.from(atob('R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7'), c => c.charCodeAt(0))], 'Photo.gif'));
+                    w.form.fileload.files = files.files;
+                    w.form.fileload.dispatchEvent(new w.Event('change'));
+                    const image = await until(() => area.querySelector('img[src*=viewfile]'));
+                    await until(() => image.naturalWidth);
+                    return [document.getElementById('Content').value, image.naturalWidth, frame('iframeShown').area.isContentEditable].join('|');
+                })()";
+                string call = "{\"id\":1,\"method\":\"Runtime.evaluate\",\"params\":{\"expression\":" + HttpUtility.JavaScriptStringEncode(script, true) + ",\"awaitPromise\":true,\"returnByValue\":true}}";
+                var answer = new StringBuilder();
+                var buffer = new byte[65536];
+                for (int i = 0; i < 20 && !answer.ToString().Contains("\"value\":"); i++)
+                {
+                    answer.Clear();
+                    await socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(call)), WebSocketMessageType.Text, true, CancellationToken.None);
+                    WebSocketReceiveResult received;
+                    do
+                    {
+                        received = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                        answer.Append(Encoding.UTF8.GetString(buffer, 0, received.Count));
+                    } while (!received.EndOfMessage);
+                }
+                Assert.Matches(@"""value"":""<p>Typed<img src=\\""/Admin/Mail/viewfile\.aspx\?f=/upload/\d{8}/\d+\.gif\\"">Hello</p>\|1\|false""", answer.ToString());
+            }
+            finally
+            {
+                browser.Kill();
+                browser.WaitForExit();
+            }
         }
     }
 }
