@@ -16,6 +16,9 @@ http {
   access_log $tmp/access.log;
   client_body_temp_path $tmp/body;
   fastcgi_temp_path $tmp/fastcgi;
+  proxy_temp_path $tmp/proxy;
+  scgi_temp_path $tmp/scgi;
+  uwsgi_temp_path $tmp/uwsgi;
   server {
     listen 127.0.0.1:$port;
     root $root/web;
