@@ -51,6 +51,7 @@ namespace Drasanix.Editor.Tests
 
     public class SiteTests : IClassFixture<Site>
     {
+        const string Gif = "R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7";
         readonly Site site;
 
         public SiteTests(Site site)
@@ -80,13 +81,14 @@ namespace Drasanix.Editor.Tests
         [Fact]
         public async Task UploadSavesTheImageAndViewFileServesIt()
         {
-            byte[] gif = Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7");
+            byte[] gif = Convert.FromBase64String(Gif);
+            string day = DateTime.Now.ToString("yyyyMMdd");
             var form = new MultipartFormDataContent();
             form.Add(new ByteArrayContent(gif), "fileload", "Photo.GIF");
             string answer = await (await site.Client.PostAsync("/editor/UploadFile.aspx", form)).Content.ReadAsStringAsync();
-            Match url = Regex.Match(answer, @"parent\.filesucceed\('(/Admin/Mail/viewfile\.aspx\?f=/upload/" + DateTime.Now.ToString("yyyyMMdd") + @"/(\d+\.gif))'\)");
+            Match url = Regex.Match(answer, @"parent\.filesucceed\('(/Admin/Mail/viewfile\.aspx\?f=/upload/" + day + @"/(\d+\.gif))'\)");
             Assert.True(url.Success, answer);
-            Assert.Equal(gif, File.ReadAllBytes(Path.Combine(site.Web, "upload", DateTime.Now.ToString("yyyyMMdd"), url.Groups[2].Value)));
+            Assert.Equal(gif, File.ReadAllBytes(Path.Combine(site.Web, "upload", day, url.Groups[2].Value)));
             Assert.Equal(gif, await site.Client.GetByteArrayAsync(url.Groups[1].Value));
             Assert.Equal(HttpStatusCode.NotFound, (await site.Client.GetAsync("/Admin/Mail/viewfile.aspx?f=/web.config")).StatusCode);
         }
@@ -120,7 +122,7 @@ namespace Drasanix.Editor.Tests
                     area.focus();
                     w.document.execCommand('insertText', false, 'Typed');
                     const files = new w.DataTransfer();
-                    files.items.add(new w.File([Uint8Array.from(atob('R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7'), c => c.charCodeAt(0))], 'Photo.gif'));
+                    files.items.add(new w.File([Uint8Array.from(atob('" + Gif + @"'), c => c.charCodeAt(0))], 'Photo.gif'));
                     w.form.fileload.files = files.files;
                     w.form.fileload.dispatchEvent(new w.Event('change'));
                     const image = await until(() => area.querySelector('img[src*=viewfile]'));
