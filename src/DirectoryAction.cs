@@ -27,7 +27,10 @@ namespace Drasanix.Editor
                 {
                     if (Directory.Exists(file))
                     {
-                        CopyDirectory(file, objectPath + Path.GetFileName(file));
+                        if (!CopyDirectory(file, objectPath + Path.GetFileName(file)))
+                        {
+                            return false;
+                        }
                     }
                     else
                     {
@@ -105,9 +108,11 @@ namespace Drasanix.Editor
                 {
                     return false;
                 }
-                CopyDirectory(sourcePath, objectPath);
-                DeleteDirectory(sourcePath);
-                return true;
+                if (!CopyDirectory(sourcePath, objectPath))
+                {
+                    return false;
+                }
+                return DeleteDirectory(sourcePath);
             }
             catch
             {

@@ -46,6 +46,9 @@ namespace Drasanix.Editor.Tests
             Assert.True(DirectoryAction.CopyDirectory(Tree(), Path.Combine(temp, "copy")));
             AssertTree(Path.Combine(temp, "copy"));
             AssertTree(Path.Combine(temp, "source"));
+            Directory.CreateDirectory(Path.Combine(temp, "blocked"));
+            File.WriteAllText(Path.Combine(temp, "blocked", "sub"), "");
+            Assert.False(DirectoryAction.CopyDirectory(Path.Combine(temp, "source"), Path.Combine(temp, "blocked")));
         }
 
         [Fact]
@@ -64,6 +67,10 @@ namespace Drasanix.Editor.Tests
             Assert.False(Directory.Exists(source));
             AssertTree(target);
             Assert.False(DirectoryAction.MoveDirectory(source, Path.Combine(temp, "other")));
+            source = Tree();
+            File.WriteAllText(Path.Combine(temp, "blocked"), "");
+            Assert.False(DirectoryAction.MoveDirectory(source, Path.Combine(temp, "blocked")));
+            AssertTree(source);
         }
     }
 
