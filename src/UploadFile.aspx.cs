@@ -36,6 +36,12 @@ namespace Drasanix.Editor
                         Response.Write("parent.filesucceed('" + ResultPath + "') ;");
                         Response.Write("</script>");
                     }
+                    else
+                    {
+                        Response.Write("<script type=\"text/javascript\">");
+                        Response.Write("parent.filerror();");
+                        Response.Write("</script>");
+                    }
                 }
                 else
                 {
