@@ -21,7 +21,6 @@ namespace Drasanix.Editor
                 if (fileupload != null)
                 {
                     string fileName = fileupload.FileName.ToLower();
-                    string fileType = FileType(fileName);
                     if (IsImage(fileName))
                     {
                         string filePath = ConfigurationManager.AppSettings["Drasanix:Editor.FileSavePath"];
@@ -73,8 +72,6 @@ namespace Drasanix.Editor
         {
             try
             {
-                int nEndPos = fileName.LastIndexOf(".");
-                int fileEndNumer = fileName.LastIndexOf("\\");
                 int index = fileName.LastIndexOf(".");
                 string fileType = fileName.Substring(index, (fileName.Length - index));
                 return DateTime.Now.ToString("\\\\yyyyMMddhhmmssffff") + fileType;
@@ -102,7 +99,6 @@ namespace Drasanix.Editor
         {
             String FileExtensionRegex = System.Configuration.ConfigurationManager.AppSettings["Drasanix:Editor.FileExtension"];
             FileExtensionRegex = FileExtensionRegex == null ? "gif|jpg|jpeg|png|bmp" : FileExtensionRegex;
-            System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex("^.+\\.(" + FileExtensionRegex + ")$");
             return System.Text.RegularExpressions.Regex.IsMatch(S, "^.+\\.(" + FileExtensionRegex + ")$");
         }
     }
