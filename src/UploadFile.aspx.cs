@@ -95,11 +95,11 @@ namespace Drasanix.Editor
                 return string.Empty;
             }
         }
-        public static bool IsImage(string S)
+        public static bool IsImage(string fileName)
         {
             String FileExtensionRegex = System.Configuration.ConfigurationManager.AppSettings["Drasanix:Editor.FileExtension"];
             FileExtensionRegex = FileExtensionRegex == null ? "gif|jpg|jpeg|png|bmp" : FileExtensionRegex;
-            return System.Text.RegularExpressions.Regex.IsMatch(S, "^.+\\.(" + FileExtensionRegex + ")$");
+            return System.Text.RegularExpressions.Regex.IsMatch(fileName, "^.+\\.(" + FileExtensionRegex + ")$");
         }
     }
 }
