@@ -56,18 +56,6 @@ namespace Drasanix.Editor
                 Response.Write("</script>");
             }
         }
-        static string FileType(string fileName)
-        {
-            try
-            {
-                int fileEndNumer = fileName.LastIndexOf(".");
-                return fileName.Substring(fileEndNumer, (fileName.Length - fileEndNumer)).ToLower();
-            }
-            catch
-            {
-                return string.Empty;
-            }
-        }
         string GetFileName(string fileName)
         {
             try
